@@ -19,7 +19,9 @@ internal static class Program
                 var temp = Path.Combine(Path.GetTempPath(), $"MBNUninstall-{Guid.NewGuid():N}");
                 Directory.CreateDirectory(temp);
                 var copy = Path.Combine(temp, "MBNUninstall.exe");
-                File.Copy(System.Reflection.Assembly.GetExecutingAssembly().Location, copy);
+                File.Copy(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, copy);
+                foreach (var part in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, System.Reflection.Assembly.GetExecutingAssembly().GetName().Name + ".*").Where(part => !part.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)))
+                    File.Copy(part, Path.Combine(temp, Path.GetFileName(part)));
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(copy, "--relocated") { UseShellExecute = false });
                 return 0;
             }
