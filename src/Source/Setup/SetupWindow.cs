@@ -117,10 +117,10 @@ namespace BraneVia
             Color accent = (Color)ColorConverter.ConvertFromString("#FF7A1A");
             SolidColorBrush primary = (SolidColorBrush)Get<Button>("PrimaryButton").Background;
             SolidColorBrush outline = (SolidColorBrush)Get<Button>("SecondaryButton").BorderBrush;
-            SolidColorBrush argument = (SolidColorBrush)Get<Button>("BrowseButton").Background;
+            SolidColorBrush surface = (SolidColorBrush)Get<Button>("BrowseButton").Background;
             bool ready = fontReady && Window.FlowDirection == FlowDirection.RightToLeft
                 && primary.Color == accent && outline.Color == Color.FromArgb(112, accent.R, accent.G, accent.B)
-                && argument.Color == Color.FromArgb(24, accent.R, accent.G, accent.B);
+                && surface.Color == Color.FromArgb(24, accent.R, accent.G, accent.B);
             var handle = new WindowInteropHelper(Window).EnsureHandle();
             RoundWindow();
             var region = NativeCorners.CreateRoundRectRgn(0, 0, 1, 1, 0, 0);
