@@ -20,7 +20,7 @@ internal static class Program
                 Directory.CreateDirectory(temp);
                 var copy = Path.Combine(temp, "MBNUninstall.exe");
                 File.Copy(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, copy);
-                foreach (var part in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, System.Reflection.Assembly.GetExecutingAssembly().GetName().Name + ".*").Where(part => !part.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)))
+                foreach (var part in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "MBNUninstall.*").Where(part => !part.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)))
                     File.Copy(part, Path.Combine(temp, Path.GetFileName(part)));
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(copy, "--relocated") { UseShellExecute = false });
                 return 0;
